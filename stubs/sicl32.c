@@ -27,12 +27,6 @@ struct session {
 static struct session sessions[MAX_SESSIONS + 1];
 static _Thread_local int lasterr;
 
-static int fail(int code)
-{
-    lasterr = code;
-    return code;
-}
-
 static struct session *find(int id)
 {
     if (id > 0 && id <= MAX_SESSIONS && sessions[id].open) return &sessions[id];
@@ -106,7 +100,7 @@ int iread(int id, char *buf, unsigned bufsize, int *reason, unsigned *actualcnt)
     *reason = 0;
     *actualcnt = 0;
     if (!s) return I_ERR_BADID;
-    if (s->pos >= s->len) return fail(I_ERR_TIMEOUT);
+    if (s->pos >= s->len) return lasterr = I_ERR_TIMEOUT;
     n = s->len - s->pos;
     *reason = I_TERM_END;
     if (n > bufsize) n = bufsize, *reason = I_TERM_MAXCNT;
