@@ -65,8 +65,11 @@ namespace CmuFpgaUpdater
             psi.Arguments = ImageUpdater.CreateArguments(this.address, this.fpgaImageFile);
 
             var process = Process.Start(psi);
-            // Blocks until the flashing tool exits; its exit code is not checked.
+            // Blocks until the flashing tool exits; a non-zero exit code means the FPGA was not
+            // updated and throws.
             process.WaitForExit();
+            if (process.ExitCode != 0) throw new InvalidOperationException(
+                ImageUpdater.Executable + " failed with exit code " + process.ExitCode.ToString() + ".");
         }
 
         #endregion
@@ -186,8 +189,8 @@ namespace CmuFpgaUpdater
             public static string CreateArguments(string address, string imageFile)
             {
                 // Example: address "agb1500a" and "flashprom.bin" give "-g agb1500a
-                // flashprom.bin"; values are not quoted, so a space would split the argument.
-                return new StringBuilder("-g ").Append(address).Append(" ").Append(imageFile).ToString();
+                // \"flashprom.bin\""; the image file is quoted, so a space does not split it.
+                return new StringBuilder("-g ").Append(address).Append(" \"").Append(imageFile).Append("\"").ToString();
             }
         }
     }

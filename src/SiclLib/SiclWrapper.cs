@@ -82,7 +82,8 @@ namespace SiclLib
                     // the error code so a final chunk is kept.
                     if ((reason & (SiclMarshaling.I_TERM_CHR | SiclMarshaling.I_TERM_END)) != 0) break;
                     // A full buffer (MAXCNT) is not an error and just loops for more; any other
-                    // failure throws.
+                    // failure drops the bytes read so far, so the next read starts clean, and throws.
+                    if ((reason & (SiclMarshaling.I_TERM_MAXCNT)) == 0 && result != SiclMarshaling.I_ERR_NOERROR) readBuffer.Clear();
                     if ((reason & (SiclMarshaling.I_TERM_MAXCNT)) == 0) ThrowOnError(result);
                 }
                 buf = new byte[readBuffer.Count];

@@ -44,6 +44,9 @@ namespace CmuFpgaUpdater.Tests
             var run = Run(NewFirmware, "B1511A,0,0,0,0,0;B1520A,0;B1520A,0,0,0,1,3");
             Assert.Equal(0, run.Code);
             Assert.Contains("programmed agb1500a with flashprom.bin", run.Out);
+            var failed = Run(NewFirmware, "B1520A,0,0,0,1,3", "4.3", "1.0.0.4", "missing.bin");
+            Assert.Equal(1, failed.Code);
+            Assert.Contains("jflash.exe failed with exit code 1.", failed.Log);
         }
 
         [Fact]
