@@ -68,6 +68,9 @@ namespace SiclLib
             // arrives, then are drained in one piece.
             lock (readBuffer)
             {
+                // Drops bytes left by an earlier read that failed part-way, so they do not prefix
+                // this message.
+                readBuffer.Clear();
                 byte[] buf;
                 int reason;
                 uint actualcnt;
@@ -82,8 +85,7 @@ namespace SiclLib
                     // the error code so a final chunk is kept.
                     if ((reason & (SiclMarshaling.I_TERM_CHR | SiclMarshaling.I_TERM_END)) != 0) break;
                     // A full buffer (MAXCNT) is not an error and just loops for more; any other
-                    // failure drops the bytes read so far, so the next read starts clean, and throws.
-                    if ((reason & (SiclMarshaling.I_TERM_MAXCNT)) == 0 && result != SiclMarshaling.I_ERR_NOERROR) readBuffer.Clear();
+                    // failure throws.
                     if ((reason & (SiclMarshaling.I_TERM_MAXCNT)) == 0) ThrowOnError(result);
                 }
                 buf = new byte[readBuffer.Count];
