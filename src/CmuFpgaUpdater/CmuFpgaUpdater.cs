@@ -23,8 +23,6 @@ namespace CmuFpgaUpdater
             public const string FpgaImageFile = "flashprom.bin";
         }
 
-        #region Refactoring
-
         private readonly string address;
         private readonly Version minimumFwVersion;
         private readonly Version latestFpgaVersion;
@@ -70,8 +68,6 @@ namespace CmuFpgaUpdater
             if (process.ExitCode != 0) throw new InvalidOperationException(
                 ImageUpdater.Executable + " failed with exit code " + process.ExitCode.ToString() + ".");
         }
-
-        #endregion
 
         #region Internals
 
