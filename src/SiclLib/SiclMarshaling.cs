@@ -261,7 +261,7 @@ namespace SiclLib
         private static byte[] CreateCString(string value)
         {
             // Appends '\0' before encoding, because iopen reads up to the first zero byte.
-            return Encoding.ASCII.GetBytes(value += '\0');
+            return Encoding.ASCII.GetBytes(value + '\0');
         }
         #endregion
     }

@@ -59,7 +59,7 @@ namespace SiclLib
             var actualcnt = 0U;
             // Appends CRLF before encoding, so callers pass bare commands; non-ASCII characters
             // become '?'.
-            ThrowOnError(SiclMarshaling.Write(id, System.Text.Encoding.ASCII.GetBytes(value += Default.NewLine), 1, ref actualcnt));
+            ThrowOnError(SiclMarshaling.Write(id, System.Text.Encoding.ASCII.GetBytes(value + Default.NewLine), 1, ref actualcnt));
         }
 
         public string ReadString()
